@@ -23,8 +23,6 @@ public class ZoneSystem : MonoBehaviour
     public bool GetGlobalKey(string name) => m_globalKeys.Contains(name);
 
     public void SetGlobalKey(string name) => m_globalKeys.Add(name);
-
-    public void RemoveGlobalKey(string name) => m_globalKeys.Remove(name);
 }
 
 public class Heightmap : MonoBehaviour
