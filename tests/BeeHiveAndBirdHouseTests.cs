@@ -44,6 +44,7 @@ namespace Producers.Tests
             World.JumpAndTick(1500.0);
 
             Assert.Equal((2, 8), (Host.Count(byTime, "Honey"), Host.Count(byTime, "Dandelion")));
+            Assert.EndsWith("<color=orange>Making honey</color>", byTime.GetHoverText());
             Assert.Equal((1, 0), (Host.Count(byConsumable, "Honey"), Host.Count(byConsumable, "Dandelion")));
             Assert.Equal((3, 9), (Host.Count(byRoom, "Honey"), Host.Count(byRoom, "Dandelion")));
         }

@@ -54,6 +54,19 @@ namespace Producers.Tests
         }
 
         [Fact]
+        public void HoverNamesWhatStopsTheTrap()
+        {
+            Container nowhere = World.Filled("RDP_fishtrap", new Vector3(300f, 29f, 300f), ("FishingBait", 1));
+            Container trap = World.Filled("RDP_fishtrap", new Vector3(12f, 29f, 24f), ("FishingBait", 1));
+
+            Assert.Equal("Fish Trap\n-\n(0/100)", string.Join("\n", nowhere.GetHoverText().Split('\n').Take(3)));
+            Assert.EndsWith("<color=red>No fish here</color>", nowhere.GetHoverText());
+            Assert.EndsWith("<color=orange>Catching fish</color>", trap.GetHoverText());
+            trap.transform.position = new Vector3(12f, 31f, 24f);
+            Assert.EndsWith("<color=red>The trap must stand in water 0.5 to 1.5 deep</color>", trap.GetHoverText());
+        }
+
+        [Fact]
         public void QualityRisesOneLevelPerSuccessfulRoll()
         {
             int Caught(float chance, float x)

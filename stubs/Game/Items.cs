@@ -37,7 +37,6 @@ public class ItemDrop : MonoBehaviour
     {
         public enum ItemType
         {
-            None,
             Material,
             Consumable,
             Tool,
@@ -80,7 +79,6 @@ public class Fish : MonoBehaviour
     public class BaitSetting
     {
         public ItemDrop m_bait;
-        public float m_chance = 1f;
     }
 }
 
@@ -100,11 +98,9 @@ public class Inventory
     private readonly List<ItemDrop.ItemData> m_inventory = new();
     private readonly int m_width;
     private readonly int m_height;
-    public string m_name;
 
     public Inventory(string name, int w, int h)
     {
-        m_name = name;
         m_width = w;
         m_height = h;
     }

@@ -37,7 +37,6 @@ public class ZDO
     private readonly Dictionary<int, int> m_ints = new();
     private long m_owner;
 
-    public long GetOwner() => m_owner;
     public void SetOwner(long uid) => m_owner = uid;
     public bool IsOwner() => m_owner == ZNet.GetUID();
 

@@ -13,8 +13,6 @@ public class Piece : MonoBehaviour
     {
         Misc,
         Crafting,
-        BuildingWorkbench,
-        Furniture,
     }
 
     public string m_name = "";
@@ -104,7 +102,6 @@ public class MessageHud : MonoBehaviour
 {
     public enum MessageType
     {
-        TopLeft = 1,
         Center = 2,
     }
 }
@@ -117,12 +114,9 @@ public class Player : MonoBehaviour
         Invalid,
     }
 
-    public static Player m_localPlayer;
     public GameObject m_placementGhost;
     public PlacementStatus m_placementStatus;
     public string m_lastMessage;
-
-    private void Awake() => m_localPlayer = this;
 
     /// <summary>Makes the ghost of the selected piece; a ghost's network view gets no ZDO.</summary>
     public void SetupPlacementGhost(Piece selected)

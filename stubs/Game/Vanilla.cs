@@ -101,8 +101,8 @@ public static class Vanilla
         GameObject haldor = new("Haldor", true);
         haldor.AddComponent<Trader>().m_items.AddRange(new[]
         {
-            Trade(items["FishingRod"], 1, 350), Trade(items["FishingBait"], 20, 10),
-            Trade(items["HelmetYule"], 1, 100), Trade(items["BarrelRings"], 1, 50, "defeated_bonemass"),
+            Trade(items["FishingRod"], 350), Trade(items["FishingBait"], 10),
+            Trade(items["HelmetYule"], 100), Trade(items["BarrelRings"], 50, "defeated_bonemass"),
         });
 
         _mainScene = new GameObject("_GameMain", true);
@@ -140,6 +140,6 @@ public static class Vanilla
         return go;
     }
 
-    private static Trader.TradeItem Trade(GameObject item, int stack, int price, string key = "") =>
-        new() { m_prefab = item.GetComponent<ItemDrop>(), m_stack = stack, m_price = price, m_requiredGlobalKey = key };
+    private static Trader.TradeItem Trade(GameObject item, int price, string key = "") =>
+        new() { m_prefab = item.GetComponent<ItemDrop>(), m_price = price, m_requiredGlobalKey = key };
 }

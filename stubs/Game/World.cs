@@ -65,7 +65,6 @@ public class Trader : MonoBehaviour
     public class TradeItem
     {
         public ItemDrop m_prefab;
-        public int m_stack = 1;
         public int m_price = 1;
         public string m_requiredGlobalKey = "";
     }

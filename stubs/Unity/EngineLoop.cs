@@ -15,17 +15,17 @@ namespace UnityEngine
     {
         private static readonly Stopwatch Clock = Stopwatch.StartNew();
 
-        public static double timeAsDouble { get; internal set; }
-        public static float time => (float)timeAsDouble;
-        public static float deltaTime { get; internal set; }
+        public static double timeAsDouble { get; private set; }
         public static float realtimeSinceStartup => (float)Clock.Elapsed.TotalSeconds;
+
+        internal static void Advance(float deltaTime) => timeAsDouble += deltaTime;
     }
 
     public sealed class WaitForSecondsRealtime
     {
         public WaitForSecondsRealtime(float time) => waitTime = time;
 
-        public float waitTime { get; set; }
+        public float waitTime { get; }
     }
 
     public static class EngineLoop
@@ -54,10 +54,9 @@ namespace UnityEngine
             }
         }
 
-        public static void Step(float deltaTime)
+        private static void Step(float deltaTime)
         {
-            Time.deltaTime = deltaTime;
-            Time.timeAsDouble += deltaTime;
+            Time.Advance(deltaTime);
 
             Updating.RemoveAll(u => u.Behaviour.destroyed);
             foreach (var (behaviour, update) in Updating.ToList()) Object.Call(behaviour, update);

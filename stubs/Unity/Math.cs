@@ -16,8 +16,6 @@ namespace UnityEngine
             this.z = z;
         }
 
-        public static Vector3 zero => new(0f, 0f, 0f);
-
         public static float Distance(Vector3 a, Vector3 b)
         {
             float dx = a.x - b.x, dy = a.y - b.y, dz = a.z - b.z;
