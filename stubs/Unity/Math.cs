@@ -1,7 +1,6 @@
 // Stand-in for Unity's math and application types (Vector3, Quaternion, Mathf, Random,
 // Application): not Unity, only the members that Producers and its hosts call.
 using System;
-using System.Globalization;
 
 namespace UnityEngine
 {
@@ -21,9 +20,6 @@ namespace UnityEngine
             float dx = a.x - b.x, dy = a.y - b.y, dz = a.z - b.z;
             return (float)Math.Sqrt(dx * dx + dy * dy + dz * dz);
         }
-
-        public override string ToString() =>
-            string.Format(CultureInfo.InvariantCulture, "({0:0.00}, {1:0.00}, {2:0.00})", x, y, z);
     }
 
     public struct Quaternion
