@@ -13,7 +13,7 @@ namespace ItemManager
     public static class PrefabManager
     {
         private static readonly Dictionary<string, AssetBundle> Bundles = new();
-        private static readonly List<GameObject> Prefabs = new();
+        internal static readonly List<GameObject> Prefabs = new();
 
         static PrefabManager() =>
             new Harmony("stubs.ItemManager").Patch(AccessTools.Method(typeof(ZNetScene), "Awake"),

@@ -1,7 +1,8 @@
-// Stand-in for the PieceManager library (BuildPiece, MaterialReplacer): not PieceManager. Through
-// Harmony, as the library does it, a BuildPiece's prefab joins ZNetScene's prefabs when ZNetScene
-// wakes, and when ObjectDB wakes it stands on the hammer's piece table with its category, its
-// crafting station and its requirements. MaterialReplacer only records: there is no renderer.
+// Stand-in for the PieceManager library (BuildPiece, MaterialReplacer): not PieceManager. A
+// BuildPiece's prefab joins ZNetScene's prefabs when ZNetScene wakes, as PrefabManager's do, and
+// when ObjectDB wakes (a Harmony postfix, as the library does it) it stands on the hammer's piece
+// table with its category, its crafting station and its requirements. MaterialReplacer only
+// records: there is no renderer.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -58,22 +59,17 @@ namespace PieceManager
         public readonly RequiredItemList RequiredItems = new();
         public SpecialProperties SpecialProperties;
 
-        static BuildPiece()
-        {
-            Harmony harmony = new("stubs.PieceManager");
-            harmony.Patch(AccessTools.Method(typeof(ZNetScene), "Awake"), prefix: new HarmonyMethod(typeof(BuildPiece), nameof(AddToScene)));
-            harmony.Patch(AccessTools.Method(typeof(ObjectDB), "Awake"), postfix: new HarmonyMethod(typeof(BuildPiece), nameof(AddToHammer)));
-        }
+        static BuildPiece() =>
+            new Harmony("stubs.PieceManager").Patch(AccessTools.Method(typeof(ObjectDB), "Awake"),
+                postfix: new HarmonyMethod(typeof(BuildPiece), nameof(AddToHammer)));
 
         [MethodImpl(MethodImplOptions.NoInlining)]
         public BuildPiece(string assetBundleFileName, string prefabName, string folderName = "assets")
         {
             Prefab = ItemManager.PrefabManager.LoadBundle(Assembly.GetCallingAssembly(), assetBundleFileName, folderName).LoadAsset<GameObject>(prefabName);
+            ItemManager.PrefabManager.Prefabs.Add(Prefab);
             RegisteredPieces.Add(this);
         }
-
-        private static void AddToScene(ZNetScene __instance) =>
-            __instance.m_prefabs.AddRange(RegisteredPieces.Select(p => p.Prefab).Where(p => !__instance.m_prefabs.Contains(p)));
 
         private static void AddToHammer(ObjectDB __instance)
         {
