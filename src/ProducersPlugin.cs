@@ -157,7 +157,7 @@ namespace Producers
 
             // Bound directly rather than through BindConfig because it is the locking entry
             // itself, and it is hidden from the configuration manager.
-            _serverConfigLocked = Config.Bind("01 - General", "LockConfiguration", true, new ConfigDescription("If true, the server locks synchronized configs. [Synced with Server]", null, new ConfigurationManagerAttributes { Browsable = false} ) );
+            _serverConfigLocked = Config.Bind("01 - General", "LockConfiguration", true, new ConfigDescription("If true, the server locks synchronized configs.", null, new ConfigurationManagerAttributes { Browsable = false} ) );
             ConfigSync.AddLockingConfigEntry(_serverConfigLocked);
         }
 

@@ -147,7 +147,7 @@ internal sealed class RD_BeeHive : MonoBehaviour
 
     private static readonly int ZdoStartTimeHash = "ve_beehive_starttime".GetStableHashCode();
     private static readonly int ZdoAccTimeHash = "ve_beehive_acctime".GetStableHashCode();
-    private static string _cachedConsumablesRaw = string.Empty;
+    private static string _cachedConsumablesRaw = null;
     private static HashSet<string> _cachedConsumablePrefabNames = new HashSet<string>(StringComparer.Ordinal);
 
     private ZNetView _nview = null;

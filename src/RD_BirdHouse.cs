@@ -133,7 +133,7 @@ internal sealed class RD_BirdHouse : MonoBehaviour {
     return _cachedConsumablePrefabNames;
   }
 
-  private static string _cachedConsumablesRaw = string.Empty;
+  private static string _cachedConsumablesRaw = null;
   private static HashSet<string> _cachedConsumablePrefabNames = new(StringComparer.Ordinal);
 
   private static HashSet<string> ParseConsumablePrefabNames(string raw) {

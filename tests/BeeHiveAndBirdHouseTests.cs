@@ -1,3 +1,6 @@
+using System;
+using System.Diagnostics;
+using System.IO;
 using Example;
 using UnityEngine;
 using Xunit;
@@ -50,18 +53,20 @@ namespace Producers.Tests
         }
 
         [Fact]
-        public void ABlankConsumableListFallsBackToItsDefault()
+        public void BlankConsumableListsAtTheFirstStartFallBackToTheirDefaults()
         {
-            using var flowers = World.Set(ProducersPlugin.CE_BeeHive_ConsumablePrefab, " , ");
-            using var seeds = World.Set(ProducersPlugin.CE_BirdHouse_ConsumablePrefabs, "");
-            Container hive = World.Filled("RDP_beehive", new Vector3(0f, 31f, -18f), ("Dandelion", 1));
-            Container birdHouse = World.Filled("RDP_birdhouse", new Vector3(4f, 31f, -18f), ("CarrotSeeds", 1), ("TurnipSeeds", 1));
-            World.StartTicks();
+            string folder = Path.Combine(Path.GetTempPath(), "producers-blank-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(Path.Combine(folder, "BepInEx", "config"));
+            File.WriteAllText(Path.Combine(folder, "BepInEx", "config", "caldebex.Producers.cfg"),
+                "[02 - BeeHive]\n02.05 - ConsumablePrefab = \n\n[03 - BirdHouse]\n03.05 - ConsumablePrefabs = \n");
 
-            World.JumpAndTick(1200.0);
+            using Process example = Process.Start(new ProcessStartInfo("dotnet", Path.Combine(AppContext.BaseDirectory, "Example.dll"))
+                { WorkingDirectory = folder, RedirectStandardOutput = true });
+            string output = example.StandardOutput.ReadToEnd();
+            example.WaitForExit();
 
-            Assert.Equal(1, Host.Count(hive, "Honey"));
-            Assert.Equal((5, 1, 0), (Host.Count(birdHouse, "Feathers"), Host.Count(birdHouse, "CarrotSeeds"), Host.Count(birdHouse, "TurnipSeeds")));
+            Assert.Contains("Contents: 4 Dandelion, 6 Honey\n", output);
+            Assert.Contains("Contents: 50 Feathers\n", output);
         }
 
         [Fact]

@@ -22,7 +22,7 @@ namespace Producers.Tests
             string[] keys = text.Split('\n').Where(l => l.Contains(" = ")).Select(l => l[..l.IndexOf(" = ")]).ToArray();
             Assert.Equal(29, keys.Length);
             Assert.Equal(keys.Length, descriptions.Length);
-            Assert.All(descriptions, d => Assert.EndsWith(" [Synced with Server]", d));
+            Assert.All(descriptions.Zip(keys).Where(d => d.Second != "LockConfiguration"), d => Assert.EndsWith(" [Synced with Server]", d.First));
 
             ConfigSync sync = (ConfigSync)typeof(ProducersPlugin).GetField("ConfigSync", BindingFlags.NonPublic | BindingFlags.Static)!.GetValue(null);
             Assert.Equal(("caldebex.Producers", "Producers", "1.0.9"), (sync.Name, sync.DisplayName, sync.CurrentVersion));

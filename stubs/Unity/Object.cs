@@ -1,6 +1,7 @@
 // Stand-in for the Unity engine's object model (UnityEngine.Object, GameObject, Component,
 // Transform, MonoBehaviour): not Unity. A component added to a GameObject in the scene wakes at
 // once; an asset's (a prefab's) components wake only in its instances, which Instantiate copies.
+// Destroying a GameObject calls OnDestroy on each of its behaviours that has one.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -39,7 +40,12 @@ namespace UnityEngine
                 foreach (GameObject part in go.Tree())
                 {
                     part.destroyed = true;
-                    foreach (Component c in part.components) c.destroyed = true;
+                    foreach (Component c in part.components)
+                    {
+                        c.destroyed = true;
+                        MethodInfo onDestroy = c is MonoBehaviour ? FindMethod(c.GetType(), "OnDestroy") : null;
+                        if (onDestroy != null) Call(c, onDestroy);
+                    }
                 }
             else if (obj != null)
                 obj.destroyed = true;
