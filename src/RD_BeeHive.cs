@@ -459,18 +459,19 @@ internal sealed class RD_BeeHive : MonoBehaviour
     }
 
     /// <summary>
-    /// True when an existing Honey stack is below its max stack size, so added honey could merge
-    /// into it without a free slot.
+    /// True when the existing Honey stacks have room for a whole batch below their max stack
+    /// size, so added honey could merge into them without a free slot.
     /// </summary>
     private static bool CanStackHoney(Inventory inventory)
     {
+        int room = 0;
         foreach (var item in inventory.GetAllItems())
         {
             if (item.m_dropPrefab == null) continue;
             if (item.m_dropPrefab.name != HoneyPrefabName) continue;
-            if (item.m_stack < item.m_shared.m_maxStackSize) return true;
+            room += Mathf.Max(0, item.m_shared.m_maxStackSize - item.m_stack);
         }
-        return false;
+        return room >= HoneyPerBatch;
     }
 
     /// <summary>
@@ -485,8 +486,8 @@ internal sealed class RD_BeeHive : MonoBehaviour
         int spaceLeft = Mathf.Max(0, MaxHoney - current);
         if (spaceLeft < HoneyPerBatch) return false;
 
-        // The MaxHoney limit alone is not enough. The container also needs a free slot or a Honey
-        // stack with room.
+        // The MaxHoney limit alone is not enough. The container also needs a free slot or Honey
+        // stacks with room for the batch.
         bool targetStackCanHaveSpace = inventory.HaveEmptySlot() || CanStackHoney(inventory);
         if (!targetStackCanHaveSpace) return false;
 

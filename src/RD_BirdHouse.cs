@@ -398,6 +398,7 @@ internal sealed class RD_BirdHouse : MonoBehaviour {
   private static ItemDrop _featherItemPrefab = null;
 
   private static bool CanStackFeathers(Inventory inventory) {
+    var room = 0;
     foreach (var item in inventory.GetAllItems()) {
       if (item.m_dropPrefab == null) {
         continue;
@@ -407,14 +408,12 @@ internal sealed class RD_BirdHouse : MonoBehaviour {
         continue;
       }
 
-      // A feather stack below its maximum size can take more, which counts as room when no empty
-      // slot exists.
-      if (item.m_stack < item.m_shared.m_maxStackSize) {
-        return true;
-      }
+      // Feather stacks below their maximum size can take more, which counts as room when no empty
+      // slot exists and they can take a whole batch.
+      room += Mathf.Max(0, item.m_shared.m_maxStackSize - item.m_stack);
     }
 
-    return false;
+    return room >= FeathersPerBatch;
   }
 
   private bool CanProduceOneBatchNow(Inventory inventory) {
@@ -428,8 +427,8 @@ internal sealed class RD_BirdHouse : MonoBehaviour {
       return false;
     }
 
-    // Needs either an empty slot or a partly filled feather stack, otherwise the add would fail
-    // after seeds were consumed.
+    // Needs either an empty slot or feather stacks with room for the batch, otherwise the add
+    // would fail after seeds were consumed.
     if (!inventory.HaveEmptySlot() && !CanStackFeathers(inventory)) {
       return false;
     }

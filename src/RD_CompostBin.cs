@@ -465,13 +465,14 @@ internal sealed class RD_CompostBin : MonoBehaviour
     {
         ItemDrop prefab = Baits[baitIndex].ItemPrefab;
         if (prefab == null) return false;
+        int room = 0;
         foreach (ItemDrop.ItemData item in inventory.GetAllItems())
         {
             if (item.m_dropPrefab == null) continue;
             if (item.m_dropPrefab.name != prefab.name) continue;
-            if (item.m_stack < item.m_shared.m_maxStackSize) return true;
+            room += Mathf.Max(0, item.m_shared.m_maxStackSize - item.m_stack);
         }
-        return false;
+        return room >= AmountFor(baitIndex);
     }
 
     private int GetBaitCount()
@@ -570,7 +571,8 @@ internal sealed class RD_CompostBin : MonoBehaviour
         int freeSlots = Mathf.Max(0, MaxBait - GetBaitCount());
         if (freeSlots < AmountFor(baitIndex)) return false;
 
-        // A full inventory still works if an existing stack of that bait has space.
+        // A full inventory still works if the existing stacks of that bait have space for its
+        // yield.
         if (!inventory.HaveEmptySlot() && !CanStackBait(inventory, baitIndex)) return false;
 
         return true;
@@ -580,7 +582,7 @@ internal sealed class RD_CompostBin : MonoBehaviour
     {
         int freeSlots = Mathf.Max(0, MaxBait - GetBaitCount());
         // The bin is full when even the smallest yield no longer fits under the cap, or no slot is
-        // free and no bait stack has space.
+        // free and no bait's stacks have space for its yield.
         if (freeSlots < MinAmount()) return true;
         if (!inventory.HaveEmptySlot())
         {

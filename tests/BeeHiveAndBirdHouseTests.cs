@@ -53,6 +53,19 @@ namespace Producers.Tests
         }
 
         [Fact]
+        public void AFullHiveKeepsItsFlowersWhenTheHoneyStackHasNoRoomForABatch()
+        {
+            using var perBatch = World.Set(ProducersPlugin.CE_BeeHive_HoneyPerBatch, 2);
+            Container hive = World.Filled("RDP_beehive", new Vector3(12f, 31f, -14f), ("Honey", 49), ("Dandelion", 850));
+            World.StartTicks();
+
+            World.JumpAndTick(1500.0);
+
+            Assert.Equal((49, 850), (Host.Count(hive, "Honey"), Host.Count(hive, "Dandelion")));
+            Assert.EndsWith("<color=red>Full</color>", hive.GetHoverText());
+        }
+
+        [Fact]
         public void BlankConsumableListsAtTheFirstStartFallBackToTheirDefaults()
         {
             string folder = Path.Combine(Path.GetTempPath(), "producers-blank-" + Guid.NewGuid().ToString("N"));
