@@ -241,9 +241,9 @@ namespace Producers
         #endregion
 
         #region ZDO hashes
-        private static readonly int ZdoPlacedBiomeHash = StringExtensionMethods.GetStableHashCode("ve_fishtrap_biome");
-        private static readonly int ZdoStartTimeHash = StringExtensionMethods.GetStableHashCode("ve_fishtrap_starttime");
-        private static readonly int ZdoAccTimeHash = StringExtensionMethods.GetStableHashCode("ve_fishtrap_acctime");
+        private static readonly int ZdoPlacedBiomeHash = "ve_fishtrap_biome".GetStableHashCode();
+        private static readonly int ZdoStartTimeHash = "ve_fishtrap_starttime".GetStableHashCode();
+        private static readonly int ZdoAccTimeHash = "ve_fishtrap_acctime".GetStableHashCode();
         #endregion ZDO hashes
 
         #region fields
@@ -280,7 +280,7 @@ namespace Producers
                     return;
 
                 string name = Localization.instance.Localize(trap._name);
-                string pressE = Localization.instance.Localize("[<color=yellow><b>$KEY_Use</b></color>] $piece_container_open");
+                string openText = Localization.instance.Localize("[<color=yellow><b>$KEY_Use</b></color>] $piece_container_open");
                 int fishCount = trap.GetFishCount();
 
                 Heightmap.Biome placedBiome = trap.GetPlacedBiome();
@@ -296,13 +296,13 @@ namespace Producers
 
                 if (!IsValidWaterPlacement(trap.transform.position))
                 {
-                    __result = $"{name}\n{fishBaitLines}\n({fishCount}/{MaxFish})\n{pressE}\n<color=red>{Localization.instance.Localize(TokenInvalidWater)}</color>";
+                    __result = $"{name}\n{fishBaitLines}\n({fishCount}/{MaxFish})\n{openText}\n<color=red>{Localization.instance.Localize(TokenInvalidWater)}</color>";
                     return;
                 }
 
                 if (!trap.HasConfiguredFishForPlacedBiome())
                 {
-                    __result = $"{name}\n{fishBaitLines}\n({fishCount}/{MaxFish})\n{pressE}\n<color=red>{Localization.instance.Localize(TokenWrongBiome)}</color>";
+                    __result = $"{name}\n{fishBaitLines}\n({fishCount}/{MaxFish})\n{openText}\n<color=red>{Localization.instance.Localize(TokenWrongBiome)}</color>";
                     return;
                 }
 
@@ -310,17 +310,17 @@ namespace Producers
                 Inventory inventory = trap._container != null ? trap._container.GetInventory() : null;
                 if (inventory != null && trap.IsFullForProduction(inventory))
                 {
-                    __result = $"{name}\n{fishBaitLines}\n({fishCount}/{MaxFish})\n{pressE}\n<color=red>{Localization.instance.Localize(TokenFull)}</color>";
+                    __result = $"{name}\n{fishBaitLines}\n({fishCount}/{MaxFish})\n{openText}\n<color=red>{Localization.instance.Localize(TokenFull)}</color>";
                     return;
                 }
 
                 if (!trap.HasValidBaitForPlacedBiome())
                 {
-                    __result = $"{name}\n{fishBaitLines}\n({fishCount}/{MaxFish})\n{pressE}\n<color=red>{Localization.instance.Localize(TokenNoBait)}</color>";
+                    __result = $"{name}\n{fishBaitLines}\n({fishCount}/{MaxFish})\n{openText}\n<color=red>{Localization.instance.Localize(TokenNoBait)}</color>";
                     return;
                 }
 
-                __result = $"{name}\n{fishBaitLines}\n({fishCount}/{MaxFish})\n{pressE}\n<color=orange>{Localization.instance.Localize(TokenWorking)}</color>";
+                __result = $"{name}\n{fishBaitLines}\n({fishCount}/{MaxFish})\n{openText}\n<color=orange>{Localization.instance.Localize(TokenWorking)}</color>";
             }
         }
 
@@ -426,7 +426,7 @@ namespace Producers
 
         /// <summary>
         /// MaxFish is at least 1, the chance is held to 0..1, and SecPerUnit is at least 0.1, so
-        /// the division at line 574 never uses zero.
+        /// the division in UpdateTrapPersistent never uses zero.
         /// </summary>
         private static int MaxFish => Mathf.Max(1, ProducersPlugin.CE_FishTrap_MaxFish.Value);
         private static float ChanceToIncreaseQuality => Mathf.Clamp01(ProducersPlugin.CE_FishTrap_ChanceToIncreaseQuality.Value);
@@ -472,8 +472,8 @@ namespace Producers
                 return;
             }
 
-            bool amIowner = _nview.IsOwner();
-            if (amIowner)
+            bool isOwner = _nview.IsOwner();
+            if (isOwner)
             {
                 if (!_productionTickRunning)
                 {
@@ -624,14 +624,14 @@ namespace Producers
 
             // Guards the float-to-int step when a very long absence builds up huge time. Example:
             // SecPerUnit 30 and 95 accumulated seconds give 3 new fish; the 5 seconds left are
-            // kept at line 611.
+            // kept.
             int maxNewFish = accumulatedTime / SecPerUnit >= int.MaxValue
                 ? int.MaxValue
                 : Mathf.FloorToInt(accumulatedTime / SecPerUnit);
 
             int baitCount = GetBaitCount(inventory, GetPlacedBiome());
-            int maxFish = Mathf.Max(0, MaxFish - GetFishCount());
-            int itemsToProcess = Mathf.Min(maxNewFish, Mathf.Min(baitCount, maxFish));
+            int fishRoom = Mathf.Max(0, MaxFish - GetFishCount());
+            int itemsToProcess = Mathf.Min(maxNewFish, Mathf.Min(baitCount, fishRoom));
 
             // Less than one unit of time has passed, or bait or capacity is zero. The time is kept
             // so partial progress carries over to the next tick.
@@ -692,8 +692,8 @@ namespace Producers
                 return false;
 
             var biome = GetPlacedBiome();
-            var snapshot = inventory.GetAllItems();
-            if (!TryGetBaitConversion(snapshot, biome, out var baitItem, out var convertedData))
+            var items = inventory.GetAllItems();
+            if (!TryGetBaitConversion(items, biome, out var baitItem, out var convertedData))
                 return false;
 
             if (baitItem == null || convertedData == null)
