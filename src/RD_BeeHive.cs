@@ -37,7 +37,7 @@ internal sealed class RD_BeeHive : MonoBehaviour
             if (!__instance.TryGetComponent<RD_BeeHive>(out var hive)) return;
 
             string productionHint =
-                "<color=yellow>" + Producers.ProducersDisplayCache.GetLocalizedName(RD_BeeHive.HoneyPrefabName) + "</color>: " +
+                "<color=yellow>" + ProducersDisplayCache.GetLocalizedName(RD_BeeHive.HoneyPrefabName) + "</color>: " +
                 RD_BeeHive.ConsumablePerBatch.ToString() + "x " + RD_BeeHive.GetValidConsumableDisplayNames();
 
             string baseName = Localization.instance.Localize(hive._name);
@@ -197,7 +197,7 @@ internal sealed class RD_BeeHive : MonoBehaviour
             // against a destroyed network object.
             if (_productionTickRunning)
             {
-                CancelInvoke("UpdateBeeHivePersistent");
+                CancelInvoke(nameof(UpdateBeeHivePersistent));
                 _productionTickRunning = false;
             }
             return;
@@ -216,7 +216,7 @@ internal sealed class RD_BeeHive : MonoBehaviour
         {
             if (_productionTickRunning)
             {
-                CancelInvoke("UpdateBeeHivePersistent");
+                CancelInvoke(nameof(UpdateBeeHivePersistent));
                 _productionTickRunning = false;
             }
         }
@@ -224,22 +224,22 @@ internal sealed class RD_BeeHive : MonoBehaviour
 
     private void ResetProductionClock()
     {
-        Producers.Producers_PersistentTimer.ResetProductionClock(_nview, ZdoStartTimeHash, ZdoAccTimeHash);
+        Producers_PersistentTimer.ResetProductionClock(_nview, ZdoStartTimeHash, ZdoAccTimeHash);
     }
 
     private double GetDeltaTime()
     {
-        return Producers.Producers_PersistentTimer.GetDeltaTime(_nview, ZdoStartTimeHash);
+        return Producers_PersistentTimer.GetDeltaTime(_nview, ZdoStartTimeHash);
     }
 
     private float GetAccumulator()
     {
-        return Producers.Producers_PersistentTimer.GetAccumulator(_nview, ZdoAccTimeHash);
+        return Producers_PersistentTimer.GetAccumulator(_nview, ZdoAccTimeHash);
     }
 
     private void SetAccumulator(float t)
     {
-        Producers.Producers_PersistentTimer.SetAccumulator(_nview, ZdoAccTimeHash, t);
+        Producers_PersistentTimer.SetAccumulator(_nview, ZdoAccTimeHash, t);
     }
 
     private void InitializePlacementData()
@@ -251,7 +251,7 @@ internal sealed class RD_BeeHive : MonoBehaviour
             _piece.m_groundPiece = true;
         }
 
-        Producers.Producers_PersistentTimer.InitializePersistentTimer(_nview, ZdoStartTimeHash, ZdoAccTimeHash);
+        Producers_PersistentTimer.InitializePersistentTimer(_nview, ZdoStartTimeHash, ZdoAccTimeHash);
     }
 
     /// <summary>
@@ -305,7 +305,7 @@ internal sealed class RD_BeeHive : MonoBehaviour
     private static string GetValidConsumableDisplayNames()
     {
         string raw = ProducersPlugin.CE_BeeHive_ConsumablePrefab?.Value ?? string.Empty;
-        return Producers.ProducersDisplayCache.GetConfiguredItemNames("beehive:" + raw, GetValidConsumablePrefabNames());
+        return ProducersDisplayCache.GetConfiguredItemNames("beehive:" + raw, GetValidConsumablePrefabNames());
     }
 
     /// <summary>
@@ -382,9 +382,6 @@ internal sealed class RD_BeeHive : MonoBehaviour
         double delta = GetDeltaTime();
         float total = GetAccumulator() + (float)delta;
 
-        // Large offline catch-up can produce more batches than int can hold.
-        // Clamp the theoretical batch count before casting to avoid overflow and
-        // negative or zero stack values.
         float rawBatches = total / SecPerBatch;
         // Offline catch-up can give more batches than an int holds, so the count is capped at
         // int.MaxValue before the floor. Example: total 30 s with SecPerBatch 10 gives 3 batches.
@@ -476,7 +473,7 @@ internal sealed class RD_BeeHive : MonoBehaviour
 
     /// <summary>
     /// Returns true only when one full production batch can be completed now.
-    /// Pauses production when space is too small for one H batch.
+    /// Pauses production when space is too small for one honey batch.
     /// </summary>
     private bool CanProduceOneBatchNow(Inventory inventory)
     {
@@ -497,7 +494,7 @@ internal sealed class RD_BeeHive : MonoBehaviour
     }
 
     /// <summary>
-    /// True when no more H batches can be safely produced, regardless of fuel left.
+    /// True when no more honey batches can be safely produced, regardless of fuel left.
     /// </summary>
     private bool IsFullForProduction(Inventory inventory)
     {
