@@ -119,7 +119,7 @@ internal sealed class RD_BirdHouse : MonoBehaviour {
   // ---------------------------------------------------------------------
   // Consumables from a comma-separated list, up to 10 distinct
   // ---------------------------------------------------------------------
-  private static System.Collections.Generic.HashSet<string>
+  private static HashSet<string>
     GetValidConsumablePrefabNames() {
     var raw = ProducersPlugin.CE_BirdHouse_ConsumablePrefabs?.Value ?? string.Empty;
     // Parsing runs again only when the configured string changes, so repeated hover and tick
@@ -302,16 +302,16 @@ internal sealed class RD_BirdHouse : MonoBehaviour {
       return;
     }
 
-    var deltaDouble = GetDeltaTime();
-    var time = GetAccumulator() + (float)deltaDouble;
+    var delta = GetDeltaTime();
+    var time = GetAccumulator() + (float)delta;
 
-    var timePerItem = SecPerBatch;
+    var timePerBatch = SecPerBatch;
     // The quotient is checked in float before flooring so a huge accumulated time cannot overflow
     // the int conversion; with 25 s stored and 10 s per batch, two batches are allowed and 5 s
     // carry over.
-    var timeAllowedBatches = time / timePerItem >= int.MaxValue
+    var timeAllowedBatches = time / timePerBatch >= int.MaxValue
       ? int.MaxValue
-      : Mathf.FloorToInt(time / timePerItem);
+      : Mathf.FloorToInt(time / timePerBatch);
 
     var consumablesCount = GetConsumableCount(inventory);
     var consumableAllowedBatches = consumablesCount / ConsumablePerBatch;
@@ -368,7 +368,7 @@ internal sealed class RD_BirdHouse : MonoBehaviour {
 
     // Only the time for batches actually made is subtracted, so a partial batch's progress
     // survives; 3 batches at 10 s from 34 s leaves 4 s.
-    time -= producedBatches * timePerItem;
+    time -= producedBatches * timePerBatch;
     if (time < 0f) time = 0f;
 
     // If another batch cannot be produced, the clock is reset.
@@ -487,46 +487,46 @@ internal sealed class RD_BirdHouse : MonoBehaviour {
   [HarmonyPatch(typeof(Container), nameof(Container.GetHoverName))]
   private static class Container_GetHoverName_BirdHouse {
     private static void Postfix(Container __instance, ref string __result) {
-      if (!__instance.TryGetComponent(out RD_BirdHouse obj)) {
+      if (!__instance.TryGetComponent(out RD_BirdHouse birdHouse)) {
         return;
       }
 
-      __result = obj._name;
+      __result = birdHouse._name;
     }
   }
 
   [HarmonyPatch(typeof(Container), nameof(Container.GetHoverText))]
   private static class Container_GetHoverText_BirdHouse {
     private static void Postfix(Container __instance, ref string __result) {
-      if (!__instance.TryGetComponent(out RD_BirdHouse obj)) {
+      if (!__instance.TryGetComponent(out RD_BirdHouse birdHouse)) {
         return;
       }
 
-      var productionInfo = "<color=yellow>" + ProducersDisplayCache.GetLocalizedName("Feathers") + "</color>: " +
+      var productionInfo = "<color=yellow>" + ProducersDisplayCache.GetLocalizedName(FeatherPrefabName) + "</color>: " +
                            RD_BirdHouse.ConsumablePerBatch + "x " + RD_BirdHouse.GetValidConsumableDisplayNames();
-      var text = Localization.instance.Localize(obj._name);
-      var text2 = Localization.instance.Localize("[<color=yellow><b>$KEY_Use</b></color>] $piece_container_open");
+      var baseName = Localization.instance.Localize(birdHouse._name);
+      var openText = Localization.instance.Localize("[<color=yellow><b>$KEY_Use</b></color>] $piece_container_open");
       // Without ward access the stock and status are hidden and only the recipe is shown.
       if (!PrivateArea.CheckAccess(__instance.transform.position, 0f, false, false)) {
-        __result = Localization.instance.Localize(text + "\n" + productionInfo + "\n$piece_noaccess");
+        __result = Localization.instance.Localize(baseName + "\n" + productionInfo + "\n$piece_noaccess");
         return;
       }
 
-      var featherCount = obj.GetFeatherCount();
-      var inventory = (obj._container != null) ? obj._container.GetInventory() : null;
+      var featherCount = birdHouse.GetFeatherCount();
+      var inventory = (birdHouse._container != null) ? birdHouse._container.GetInventory() : null;
       if (inventory == null) {
         // With no inventory the hover shows the no-consumable status.
-        __result = $"{text}\n{productionInfo}\n({featherCount}/{RD_BirdHouse.MaxFeathers})\n{text2}\n" +
-                   "<color=red>" + Localization.instance.Localize("$ve_birdhouse_no_consumable") + "</color>";
-      } else if (obj.IsFullForProduction(inventory)) {
-        __result = $"{text}\n{productionInfo}\n({featherCount}/{RD_BirdHouse.MaxFeathers})\n{text2}\n" +
-                   "<color=red>" + Localization.instance.Localize("$ve_birdhouse_full") + "</color>";
+        __result = $"{baseName}\n{productionInfo}\n({featherCount}/{RD_BirdHouse.MaxFeathers})\n{openText}\n" +
+                   "<color=red>" + Localization.instance.Localize(TokenNoConsumable) + "</color>";
+      } else if (birdHouse.IsFullForProduction(inventory)) {
+        __result = $"{baseName}\n{productionInfo}\n({featherCount}/{RD_BirdHouse.MaxFeathers})\n{openText}\n" +
+                   "<color=red>" + Localization.instance.Localize(TokenFull) + "</color>";
       } else if (!RD_BirdHouse.HasEnoughConsumableForBatch(inventory)) {
-        __result = $"{text}\n{productionInfo}\n({featherCount}/{RD_BirdHouse.MaxFeathers})\n{text2}\n" +
-                   "<color=red>" + Localization.instance.Localize("$ve_birdhouse_no_consumable") + "</color>";
+        __result = $"{baseName}\n{productionInfo}\n({featherCount}/{RD_BirdHouse.MaxFeathers})\n{openText}\n" +
+                   "<color=red>" + Localization.instance.Localize(TokenNoConsumable) + "</color>";
       } else {
-        __result = $"{text}\n{productionInfo}\n({featherCount}/{RD_BirdHouse.MaxFeathers})\n{text2}\n" +
-                   "<color=orange>" + Localization.instance.Localize("$ve_birdhouse_working") + "</color>";
+        __result = $"{baseName}\n{productionInfo}\n({featherCount}/{RD_BirdHouse.MaxFeathers})\n{openText}\n" +
+                   "<color=orange>" + Localization.instance.Localize(TokenWorking) + "</color>";
       }
     }
   }
@@ -538,7 +538,7 @@ internal sealed class RD_BirdHouse : MonoBehaviour {
         return;
       }
 
-      var prefab = __instance.GetPrefab("RDP_birdhouse");
+      var prefab = __instance.GetPrefab(BirdHousePrefabName);
       if (!prefab) {
         return;
       }
@@ -564,7 +564,7 @@ internal sealed class RD_BirdHouse : MonoBehaviour {
         return;
       }
 
-      var itemPrefab = __instance.GetItemPrefab("Feathers");
+      var itemPrefab = __instance.GetItemPrefab(FeatherPrefabName);
       // Cached on every ObjectDB Awake so a reloaded database replaces the stale reference; a
       // missing prefab leaves it null, which blocks production.
       RD_BirdHouse._featherItemPrefab = (!itemPrefab) ? null : itemPrefab.GetComponent<ItemDrop>();
