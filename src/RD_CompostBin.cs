@@ -288,9 +288,9 @@ internal sealed class RD_CompostBin : MonoBehaviour
                     string food = null;
                     foreach (KeyValuePair<string, int> kv in _foodToBait) { if (kv.Value != b) continue; food = kv.Key; break; }
                     if (food == null) continue;
-                    ItemDrop bp = Baits[b].ItemPrefab;
-                    string baitName = bp != null && !string.IsNullOrEmpty(bp.m_itemData.m_shared.m_name)
-                        ? Localization.instance.Localize(bp.m_itemData.m_shared.m_name)
+                    ItemDrop baitPrefab = Baits[b].ItemPrefab;
+                    string baitName = baitPrefab != null && !string.IsNullOrEmpty(baitPrefab.m_itemData.m_shared.m_name)
+                        ? Localization.instance.Localize(baitPrefab.m_itemData.m_shared.m_name)
                         : Baits[b].ConfigLabel;
                     lines.Add($"<color=yellow>{baitName}</color>: {ConsumablePerCycle}x {ProducersDisplayCache.GetLocalizedName(food)}");
                 }
@@ -507,14 +507,14 @@ internal sealed class RD_CompostBin : MonoBehaviour
             return;
         }
 
-        double now     = GetDeltaTime();
-        float accPlus  = GetAccumulator() + (float)now;
+        double delta   = GetDeltaTime();
+        float total    = GetAccumulator() + (float)delta;
 
         // Whole cycles the elapsed time pays for, capped before the float-to-int conversion can
         // overflow. Example: acc 95s at 30s per cycle gives 3 cycles and 5s carried forward.
-        int cyclesByTime = accPlus / SecPerCycle >= int.MaxValue
+        int cyclesByTime = total / SecPerCycle >= int.MaxValue
             ? int.MaxValue
-            : Mathf.FloorToInt(accPlus / SecPerCycle);
+            : Mathf.FloorToInt(total / SecPerCycle);
         int cyclesByCons = CountAllConsumables(inventory) / ConsumablePerCycle;
         // Free capacity is divided by the smallest bait yield, so this is an upper bound; the loop
         // below rechecks the real bait kind each cycle.
@@ -526,7 +526,7 @@ internal sealed class RD_CompostBin : MonoBehaviour
         // Nothing can be made yet, so the elapsed time is banked rather than lost.
         if (totalByCaps <= 0)
         {
-            SetAccumulator(accPlus);
+            SetAccumulator(total);
             return;
         }
 
@@ -551,15 +551,15 @@ internal sealed class RD_CompostBin : MonoBehaviour
         }
 
         // Only the time actually spent is removed; leftover seconds carry to the next tick.
-        accPlus -= producedCycles * SecPerCycle;
-        if (accPlus < 0f) accPlus = 0f;
+        total -= producedCycles * SecPerCycle;
+        if (total < 0f) total = 0f;
 
         // When production is blocked after this run, the clock restarts so time spent blocked is
         // not credited later.
         if (!CanProduceOneCycleNow(inventory))
             ResetProductionClock();
         else
-            SetAccumulator(accPlus);
+            SetAccumulator(total);
     }
 
     private bool CanProduceOneCycleNow(Inventory inventory)
@@ -568,8 +568,8 @@ internal sealed class RD_CompostBin : MonoBehaviour
 
         // Room is measured against the bait cap in items, not inventory slots; one cycle needs
         // room for its full yield.
-        int freeSlots = Mathf.Max(0, MaxBait - GetBaitCount());
-        if (freeSlots < AmountFor(baitIndex)) return false;
+        int freeSpace = Mathf.Max(0, MaxBait - GetBaitCount());
+        if (freeSpace < AmountFor(baitIndex)) return false;
 
         // A full inventory still works if the existing stacks of that bait have space for its
         // yield.
@@ -580,10 +580,10 @@ internal sealed class RD_CompostBin : MonoBehaviour
 
     private bool IsFullForProduction(Inventory inventory)
     {
-        int freeSlots = Mathf.Max(0, MaxBait - GetBaitCount());
+        int freeSpace = Mathf.Max(0, MaxBait - GetBaitCount());
         // The bin is full when even the smallest yield no longer fits under the cap, or no slot is
         // free and no bait's stacks have space for its yield.
-        if (freeSlots < MinAmount()) return true;
+        if (freeSpace < MinAmount()) return true;
         if (!inventory.HaveEmptySlot())
         {
             for (int i = 0; i < Baits.Length; ++i)
@@ -603,7 +603,7 @@ internal sealed class RD_CompostBin : MonoBehaviour
         {
             if (__instance == null) return;
             GameObject prefab = __instance.GetPrefab(CompostBinPrefabName);
-            if (!(bool)prefab) return;
+            if (!prefab) return;
             Piece piece = prefab.GetComponent<Piece>();
             if (piece != null)
             {
@@ -613,7 +613,7 @@ internal sealed class RD_CompostBin : MonoBehaviour
             }
             // A component is added only when missing, so repeated ZNetScene Awake calls never
             // attach a second one.
-            if (!(bool)prefab.GetComponent<RD_CompostBin>()) prefab.AddComponent<RD_CompostBin>();
+            if (!prefab.GetComponent<RD_CompostBin>()) prefab.AddComponent<RD_CompostBin>();
         }
     }
 
